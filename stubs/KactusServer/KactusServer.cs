@@ -224,8 +224,7 @@ namespace KactusServer
 
         public int GenerarRMT(object[] pDataIN)
         {
-            Ejecutar("insert into rmt values (@p0)", string.Join(",", pDataIN));
-            return (int)(long)Filas("select last_insert_rowid()", 1).Select(f => ((object[])f)[0]).First();
+            return (int)(long)((object[])Filas("insert into rmt values (@p0); select last_insert_rowid()", 1, string.Join(",", pDataIN))[0])[0];
         }
     }
 }
