@@ -25,8 +25,8 @@ namespace KactusServer
         public static void Main(string[] args)
         {
             Iniciar(int.Parse(args[0]), args.Skip(1).ToArray(), Console.Out);
-            Console.WriteLine("Escuchando en net.tcp://127.0.0.1:" + args[0] + "/ (Enter para salir)");
-            Console.ReadLine();
+            Console.WriteLine("Escuchando en net.tcp://127.0.0.1:" + args[0] + "/ (Ctrl+C para salir)");
+            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
 
         //Inicia el servicio en el puerto con los usuarios USUARIO=CLAVE; cada login se escribe en pLog
