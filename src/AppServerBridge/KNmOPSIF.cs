@@ -40,6 +40,8 @@ namespace AppServerBridge
 
         //VARIABLES PARA MANEJAR EL MENSAJE DE LOS TIMEOUT
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        //Cuando se pierde la respuesta de una llamada que modifica datos (el servidor pudo haberla aplicado)
+        private string MessageSinRespuesta = "Se perdio la respuesta del servidor, verifique si los cambios se aplicaron antes de repetirlos";
 
         //Inicializa el constructor para las libreria .dll del lado de la delphi
         public KNmOPSIF()
@@ -75,6 +77,10 @@ namespace AppServerBridge
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<AppServerBridge.ServiceReference.IAppServerWcfContract>(valueA, valueB).Channel;
         }
     #endregion
@@ -92,19 +98,16 @@ namespace AppServerBridge
             {
                 throw new COMException(e.Message);
             }
-            catch (System.ServiceModel.CommunicationException)
+            catch (System.ServiceModel.CommunicationException e)
             {
+                //Se reconecta, pero el delta no se manda otra vez: pudo haberse aplicado
                 InicializaServer();
-                object reply = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (reply == null) { return System.DBNull.Value; }
-                return reply;
+                throw new COMException(e.GetType().FullName + MessageSinRespuesta);
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
                 InicializaServer();
-                object reply = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (reply == null) { return System.DBNull.Value; }
-                return reply;
+                throw new COMException(e.GetType().FullName + MessageSinRespuesta);
             }
             catch (Exception e)
             {
@@ -160,7 +163,7 @@ namespace AppServerBridge
         {
             object[] H_DATA;
             if(!(Data is System.DBNull))
-                H_DATA = (object[])Data;
+                H_DATA = Data as object[] ?? new object[1]{Data};
             else
                 H_DATA = new object[1]{""};
 
@@ -312,13 +315,13 @@ namespace AppServerBridge
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException e)
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch ( Exception e )
             {
@@ -332,7 +335,7 @@ namespace AppServerBridge
             if (pDataIN is System.DBNull)
                 H_DATA_IN = new object[1] { "" };
             else
-                H_DATA_IN = (object[])pDataIN;
+                H_DATA_IN = pDataIN as object[] ?? new object[1] { pDataIN };
 
             try
             {
@@ -499,23 +502,16 @@ namespace AppServerBridge
             {
                 throw new COMException(e.Message);
             }
-            catch ( System.ServiceModel.CommunicationException)
+            catch ( System.ServiceModel.CommunicationException e)
             {
+                //Se reconecta, pero la sentencia no se ejecuta otra vez: pudo haberse ejecutado
                 InicializaServer();
-                object[] H_DATA_IN = (object[])pDataIN;
-                object[] H_DATA_OUT;
-                int reply = com.EjecutarSQL(H_DATA_IN, out H_DATA_OUT, out pStError);
-                pDataOUT = H_DATA_OUT;
-                return reply;
+                throw new COMException(e.GetType().FullName + "  " + MessageSinRespuesta);
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
                 InicializaServer();
-                object[] H_DATA_IN = (object[])pDataIN;
-                object[] H_DATA_OUT;
-                int reply = com.EjecutarSQL(H_DATA_IN, out H_DATA_OUT, out pStError);
-                pDataOUT = H_DATA_OUT;
-                return reply;
+                throw new COMException(e.GetType().FullName + "  " + MessageSinRespuesta);
             }
             catch (Exception e)
             {

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Threading;
 using AppServerBridge;
 using Xunit;
 
@@ -15,6 +16,8 @@ namespace AppServerBridge.Tests
         readonly int puerto;
         readonly StringWriter log = new StringWriter();
         ServiceHost host;
+        TcpListener reenvio;
+        volatile bool cortar;
         readonly KNmOPSIF app = new KNmOPSIF();
 
         public KNmOPSIFTests()
@@ -34,6 +37,48 @@ namespace AppServerBridge.Tests
         {
             app.Dispose();
             host.Close();
+            if (reenvio != null)
+                reenvio.Stop();
+        }
+
+        //Conecta por un reenvio en 127.0.0.2 (mismo puerto) que, con cortar, cierra la conexion en vez de entregar la respuesta
+        void ConectarConReenvio()
+        {
+            object datos;
+            string error;
+            reenvio = new TcpListener(IPAddress.Parse("127.0.0.2"), puerto);
+            reenvio.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    for (;;)
+                    {
+                        Socket c = reenvio.AcceptSocket(), s = new TcpClient("127.0.0.1", puerto).Client;
+                        new Thread(() => Bombear(c, s, false)).Start();
+                        new Thread(() => Bombear(s, c, true)).Start();
+                    }
+                }
+                catch (SocketException) { }
+            }).Start();
+            app.Set_Appserver("127.0.0.2", puerto.ToString());
+            Login("secreto", out datos, out error);
+        }
+
+        void Bombear(Socket pDe, Socket pA, bool pRespuesta)
+        {
+            byte[] b = new byte[65536];
+            int n;
+            try
+            {
+                while ((n = pDe.Receive(b)) > 0 && !(pRespuesta && cortar))
+                    pA.Send(b, n, SocketFlags.None);
+            }
+            catch (Exception) { }
+            if (pRespuesta)
+                cortar = false;
+            pDe.Close();
+            pA.Close();
         }
 
         int Login(string clave, out object datos, out string error)
@@ -114,6 +159,11 @@ namespace AppServerBridge.Tests
             Assert.Equal(DBNull.Value, app.AS_ApplyUpdates("upd", delta, 0, out errores, ref owner));
             Assert.Equal(0, errores);
             Assert.Equal(new object[] { new object[] { 1L, "a" }, new object[] { 2L, "b" } }, Registros("upd"));
+            // Si se pierde la respuesta, el delta no se manda otra vez
+            ConectarConReenvio();
+            cortar = true;
+            Assert.Throws<COMException>(() => app.AS_ApplyUpdates("upd", new object[] { new object[] { 3, "c" } }, 0, out errores, ref owner));
+            Assert.Equal(3, Registros("upd").Length);
         }
 
         [Fact]
@@ -138,6 +188,12 @@ namespace AppServerBridge.Tests
             Assert.Equal(new object[] { new object[] { 1L, "a" }, new object[] { 2L, "b" } }, Sql("select 1, 'a' union all select 2, 'b'"));
             Assert.Equal(1, app.EjecutarSQL(new object[] { "selec 1" }, out datos, out error));
             Assert.Contains("syntax error", error);
+            // Si se pierde la respuesta, la sentencia no se ejecuta otra vez
+            Sql("create table dup(x)");
+            ConectarConReenvio();
+            cortar = true;
+            Assert.Throws<COMException>(() => app.EjecutarSQL(new object[] { "insert into dup values (1)" }, out datos, out error));
+            Assert.Equal(new object[] { new object[] { 1L } }, Sql("select count(*) from dup"));
         }
 
         [Fact]
@@ -183,9 +239,10 @@ namespace AppServerBridge.Tests
         [Fact]
         public void TrasReiniciarElServidor_SeConectaDeNuevoYResponde()
         {
+            Sql("create table rei as select 7");
             host.Close();
             host = KactusServer.Servidor.Iniciar(puerto, new string[0], log);
-            Assert.Equal(new object[] { new object[] { 7L } }, Sql("select 7"));
+            Assert.Equal(new object[] { new object[] { 7L } }, Registros("rei"));
             Assert.Equal(2, log.ToString().Split(new[] { "Login: admin" }, StringSplitOptions.None).Length - 1);
         }
 
