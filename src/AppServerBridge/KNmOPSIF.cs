@@ -12,7 +12,7 @@ namespace AppServerBridge
 
             //Metodo que llama al metodo Interno que realiza la llamada al Servidor que se especifico en el APPServer,
             //metedo necesario para la parte de las delphis
-            void Set_Appserver(string valueA, string valueB);
+            void Set_Appserver(string pStServidor, string pStPuerto);
             //Realiza la autentificacion del usuario dentro de la aplicacio
             //metodo necesario para la parte de las delphis
             int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
@@ -56,7 +56,7 @@ namespace AppServerBridge
         *************************************************/
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             int reply = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (reply == 1)
             {
@@ -69,19 +69,19 @@ namespace AppServerBridge
         object g_data_in = null;
         object g_data_out = null;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_puerto;
 
     #region ".NET"
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_puerto = pStPuerto;
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<AppServerBridge.ServiceReference.IAppServerWcfContract>(valueA, valueB).Channel;
+            com = new ServiceWrapper<AppServerBridge.ServiceReference.IAppServerWcfContract>(pStServidor, pStPuerto).Channel;
         }
     #endregion
 

@@ -9,16 +9,16 @@ namespace KactusDiscovery
 {
     /*********************************************//**
     *  Crea el canal WCF hacia el servidor de aplicaciones.
-    *  valueA es el host del servidor y valueB su puerto.
+    *  pStServidor es el host del servidor y pStPuerto su puerto.
     *************************************************/
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string pStServidor, string pStPuerto)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/"));
+                new EndpointAddress("net.tcp://" + pStServidor + ":" + pStPuerto + "/"));
             KnownTypesSerializerBehavior.Apply(factory.Endpoint);
             Channel = factory.CreateChannel();
         }
