@@ -123,7 +123,7 @@ namespace AppServerBridge
             Params = "";
 
             object[] H_PARAMS;
-            if((Params is object[]) && (!(Params is System.DBNull)))
+            if(Params is object[])
                     { H_PARAMS = (object[])Params; }
             else 
                 { H_PARAMS = new object[1]{Params}; }
@@ -442,8 +442,7 @@ namespace AppServerBridge
             try
             {
                 object[] H_DATA_IN = (object[])pDataIN;
-                int reply = com.GenerarRMT(H_DATA_IN);
-                return reply;
+                return com.GenerarRMT(H_DATA_IN);
             }
             catch (System.ServiceModel.FaultException e)
             {
